@@ -60,7 +60,7 @@ namespace Check.R.UpdateAgent
             serviceDebugBehavior.IncludeExceptionDetailInFaults = false;
 
             // An empty relative address puts the endpoint at the base address.
-            _svcHost.AddServiceEndpoint(typeof(IService), _binding, string.Empty);
+            KnownTypesSerializerBehavior.AddTo(_svcHost.AddServiceEndpoint(typeof(IService), _binding, string.Empty));
 
             try
             {

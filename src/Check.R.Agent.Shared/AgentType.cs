@@ -1,0 +1,7 @@
+namespace Check.R.Agent.Shared
+{
+    public enum AgentType
+    {
+        WUA
+    }
+}

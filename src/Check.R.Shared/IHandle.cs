@@ -1,0 +1,7 @@
+namespace Check.R.Shared
+{
+    public interface IHandle<T>
+    {
+        void Handle(T message);
+    }
+}

@@ -1,0 +1,12 @@
+namespace Wua.Core.Svc.Args
+{
+    public enum WuaState
+    {
+        Searching,
+        Downloading,
+        Installing,
+        Completed,
+        Canceled,
+        Failed
+    }
+}

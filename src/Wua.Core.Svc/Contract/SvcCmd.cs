@@ -1,0 +1,8 @@
+namespace Wua.Core.Svc.Contract
+{
+    public enum SvcCmd
+    {
+        Restart,
+        Log
+    }
+}

@@ -1,0 +1,8 @@
+namespace Wua.Core.Svc
+{
+    public enum SvcState
+    {
+        Ok,
+        Error
+    }
+}
