@@ -23,6 +23,7 @@ namespace Check.R.Shared
         public void Publish(object message)
         {
             var handlerType = typeof(IHandle<>).MakeGenericType(message.GetType());
+            var handle = handlerType.GetMethod("Handle");
             object[] subscribers;
 
             lock (_subscribers)
@@ -31,7 +32,7 @@ namespace Check.R.Shared
             }
 
             foreach (var subscriber in subscribers)
-                handlerType.GetMethod("Handle").Invoke(subscriber, new[] { message });
+                handle.Invoke(subscriber, new[] { message });
         }
     }
 }
