@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Security.Permissions;
@@ -388,8 +389,10 @@ namespace Check.R.UpdateAgent
             Console.WriteLine("Subscriber is missing. Try to re-subscribe.");
             Logger.Warn("Subscriber is missing. Try to re-subscribe.");
 
-            // Also runs for clients that never subscribed; TryRemove is then a no-op.
-            Subscribers.TryRemove(clientId, out subscriber);
+            // Removes the entry only while it still holds the subscriber read above, so a channel
+            // that subscribed meanwhile under this ID stays. A no-op for clients that never subscribed.
+            ((ICollection<KeyValuePair<Guid, Subscriber>>)Subscribers).Remove(
+                new KeyValuePair<Guid, Subscriber>(clientId, subscriber));
 
             if (communicationObject != null)
             {
