@@ -104,39 +104,24 @@ namespace Check.R.UpdateAgent
             {
                 case SyncCmd.Ping:
                     // Same "ServiceId|version" format as Ping().
-                    var ping = string.Join("|", ServiceId, Version);
-                    var pingBody = new XElement("body", ping);
-
-                    result.Add(pingBody);
+                    result.Add(new XElement("body", string.Join("|", ServiceId, Version)));
                     break;
 
                 case SyncCmd.Uuid:
-                    var uuid = WuaUtils.GetMachineUuid();
-                    var uuidBody = new XElement("body", uuid);
-
-                    result.Add(uuidBody);
+                    result.Add(new XElement("body", WuaUtils.GetMachineUuid()));
                     break;
 
                 case SyncCmd.Date:
                     // Local time, not UTC.
-                    var dateTime = DateTime.Now;
-                    var dateTimeBody = new XElement("body", dateTime);
-
-                    result.Add(dateTimeBody);
+                    result.Add(new XElement("body", DateTime.Now));
                     break;
 
                 case SyncCmd.NetworkParameters:
-                    var networkParameters = WuaUtils.GetNetworkParameters();
-                    var networkParametersBody = new XElement("body", networkParameters);
-
-                    result.Add(networkParametersBody);
+                    result.Add(new XElement("body", WuaUtils.GetNetworkParameters()));
                     break;
 
                 case SyncCmd.WuaVersion:
-                    var wuaVersion = WuaVersion.GetWuaVersion();
-                    var wuaVersionBody = new XElement("body", wuaVersion);
-
-                    result.Add(wuaVersionBody);
+                    result.Add(new XElement("body", WuaVersion.GetWuaVersion()));
                     break;
 
                 case SyncCmd.MachineSettings:
@@ -144,9 +129,7 @@ namespace Check.R.UpdateAgent
                     // Data that is not a WuaWsusConfig is passed on as null.
                     var machineSettings = WuaUtils.GetMachineSettings(data as WuaWsusConfig);
                     // Null settings give an empty body rather than an error.
-                    var machineSettingsBody = new XElement("body", machineSettings?.ToXElementUsingDcs());
-
-                    result.Add(machineSettingsBody);
+                    result.Add(new XElement("body", machineSettings?.ToXElementUsingDcs()));
                     break;
 
                 case SyncCmd.SetUpMachineToWsus:
@@ -154,15 +137,11 @@ namespace Check.R.UpdateAgent
                     // There is no catch in this method, so a failure here reaches the caller as a
                     // fault through GlobalErrorHandler.
                     WuaUtils.SetUpMachineToWsus(data as WuaWsusConfig, true);
-
-                    var setUpMachineToWsusEmptyBody = new XElement("body");
-                    result.Add(setUpMachineToWsusEmptyBody);
-
+                    result.Add(new XElement("body"));
                     break;
 
                 default:
-                    var emptyBody = new XElement("body");
-                    result.Add(emptyBody);
+                    result.Add(new XElement("body"));
                     break;
             }
 
