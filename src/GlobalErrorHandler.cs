@@ -22,7 +22,7 @@ namespace Check.R.UpdateAgent
         /// </summary>
         public bool HandleError(Exception error)
         {
-            System.Console.WriteLine("Unhandled service exception | " + error.Message);
+            Console.WriteLine("Unhandled service exception | " + error.Message);
             Logger.Error(error);
             return true;
         }
